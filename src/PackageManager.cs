@@ -6,6 +6,8 @@ using SP.Fenvevan.Core.Models;
 using NLog;
 using SP.Fenvevan.Core.Extensions;
 using System.Text.RegularExpressions;
+using ScriptInjectionConfig = SP.Fenvevan.Core.Models.PackageConfiguationInjectionScript;
+using StylesheetInjectionConfig = SP.Fenvevan.Core.Models.PackageConfiguationInjectionStylesheet;
 
 namespace SP.Fenvevan.Core
 {
@@ -17,7 +19,7 @@ namespace SP.Fenvevan.Core
     public class PackageManager : IDisposable 
     {
 
-        private static Logger logger = LogManager.GetCurrentClassLogger();
+        private static Logger logger = NLog.LogManager.GetCurrentClassLogger();
         private List<PackageOperation> _operations = new List<PackageOperation>();
         private PackageConfiguration _config;
         private List<PackageFile> _files;
@@ -234,7 +236,7 @@ namespace SP.Fenvevan.Core
             _operations.AddRange(_spManager.DeleteFolder(_config.Name, Preview));
             if (_config.Injection.Count > 0)
             {
-                var webUrls = _config.Injection.Where(i => i.Urls != null).SelectMany(i => i.Urls).ToList();
+                var webUrls = _config.Injection.Where(i => i.Webs != null).SelectMany(i => i.Webs).ToList();
                 if (webUrls == null) webUrls = new List<string>();
                 for (int i = 0; i < webUrls.Count; i++)
                     webUrls[i] = NormalizeSiteURL(webUrls[i]);
@@ -342,6 +344,8 @@ namespace SP.Fenvevan.Core
                 {
                     _spManager.UploadFileToSiteAssets(_config.Name, file, Preview);
                 }
+                foreach (var file in filesToDelete)
+                    _spManager.DeleteFile(file.FullPath, Preview);
             }
             // _operations accumulates across calls on this instance, so changes recorded by
             // earlier calls also count here.
@@ -428,13 +432,18 @@ namespace SP.Fenvevan.Core
                 for (int i = 0; i < webUrls.Count; i++)
                     webUrls[i] = NormalizeSiteURL(webUrls[i]);
                 var distinctWebUrls = webUrls.Distinct().ToList();
-                if (distinctWebUrls.Count == 1 && distinctWebUrls.FirstOrDefault() == "/*/")
+                // "/*/" as the only URL reaches every web, each made relative to the target URL as
+                // Uninstall's purge does; the entries configured with "/*/" apply to each.
+                bool allWebs = distinctWebUrls.Count == 1 && distinctWebUrls.FirstOrDefault() == "/*/";
+                if (allWebs)
                 {
                     var allsites = _spManager.GetAllWebURLs();
+                    distinctWebUrls = allsites.Select(site => NormalizeSiteURL(site.Substring(_config.TargetSite.Url.Length))).ToList();
                 }
-                foreach (var webURL in distinctWebUrls)
+                foreach (var siteURL in distinctWebUrls)
                 {
-                    string finalURL = _config.TargetSite.Url.TrimEnd('/') + webURL;
+                    string webURL = allWebs ? "/*/" : siteURL;
+                    string finalURL = _config.TargetSite.Url.TrimEnd('/') + siteURL;
                     logger.Info("Checking features for Web " + finalURL + ".");
                     // Site-typed entries act on the site collection (onWeb false), Web-typed
                     // entries on the web (onWeb true).
@@ -462,19 +471,19 @@ namespace SP.Fenvevan.Core
                             // ends up activated.
                             foreach (var FeatureId in disableFeaturesSite)
                             {
-                                newSite.EnsureDeactivatedFeature(FeatureId, false, Preview);
+                                _operations.AddRange(newSite.EnsureDeactivatedFeature(FeatureId, false, Preview));
                             }
                             foreach (var FeatureId in disableFeaturesWeb)
                             {
-                                newSite.EnsureDeactivatedFeature(FeatureId, true, Preview);
+                                _operations.AddRange(newSite.EnsureDeactivatedFeature(FeatureId, true, Preview));
                             }
                             foreach (var FeatureId in enableDisableFeaturesSite)
                             {
-                                newSite.EnsureActivatedFeature(FeatureId, false, Preview);
+                                _operations.AddRange(newSite.EnsureActivatedFeature(FeatureId, false, Preview));
                             }
                             foreach (var FeatureId in enableDisableFeaturesWeb)
                             {
-                                newSite.EnsureActivatedFeature(FeatureId, true, Preview);
+                                _operations.AddRange(newSite.EnsureActivatedFeature(FeatureId, true, Preview));
                             }
                         }
                     }
@@ -482,19 +491,19 @@ namespace SP.Fenvevan.Core
                     {
                         foreach (var FeatureId in disableFeaturesSite)
                         {
-                            _spManager.EnsureDeactivatedFeature(FeatureId, false, Preview);
+                            _operations.AddRange(_spManager.EnsureDeactivatedFeature(FeatureId, false, Preview));
                         }
                         foreach (var FeatureId in disableFeaturesWeb)
                         {
-                            _spManager.EnsureDeactivatedFeature(FeatureId, true, Preview);
+                            _operations.AddRange(_spManager.EnsureDeactivatedFeature(FeatureId, true, Preview));
                         }
                         foreach (var FeatureId in enableDisableFeaturesSite)
                         {
-                            _spManager.EnsureActivatedFeature(FeatureId, false, Preview);
+                            _operations.AddRange(_spManager.EnsureActivatedFeature(FeatureId, false, Preview));
                         }
                         foreach (var FeatureId in enableDisableFeaturesWeb)
                         {
-                            _spManager.EnsureActivatedFeature(FeatureId, true, Preview);
+                            _operations.AddRange(_spManager.EnsureActivatedFeature(FeatureId, true, Preview));
                         }
                     }
                 }
@@ -508,7 +517,7 @@ namespace SP.Fenvevan.Core
                 // Must run before the inject helpers, which read the localFiles field rather than
                 // the local variable declared below.
                 RefreshFileData();
-                var webUrls = _config.Injection.Where(i => i.Urls != null).SelectMany(i => i.Urls).ToList();
+                var webUrls = _config.Injection.Where(i => i.Webs != null).SelectMany(i => i.Webs).ToList();
                 if (webUrls == null) webUrls = new List<string>();
                 for (int i = 0; i < webUrls.Count; i++)
                     webUrls[i] = NormalizeSiteURL(webUrls[i]);
@@ -526,22 +535,22 @@ namespace SP.Fenvevan.Core
                         // entry for each name, so a duplicate name takes its settings from the
                         // earliest config block.
                         var injectScriptsOld = _config.Injection.Where(i => 
-                            i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection == Enum.InjectionTargetType.Site)
+                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection)
                         ).SelectMany(f => f.Scripts).DistinctBy(f=>f.Name).ToList();
                         var injectScripts = Force?injectScriptsOld:(injectScriptsOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
 
                         var injetStylesheetsOld = _config.Injection.Where(i => 
-                            i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection == Enum.InjectionTargetType.Site)
+                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection)
                         ).SelectMany(f => f.Stylesheets).DistinctBy(f => f.Name).ToList();
                         var injectStylesheets = Force ? injetStylesheetsOld : (injetStylesheetsOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
 
                         var injectScriptsWebOld = _config.Injection.Where(i =>
-                            i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection == Enum.InjectionTargetType.Web)
+                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && !i.SiteCollection)
                         ).SelectMany(f => f.Scripts).DistinctBy(f => f.Name).ToList();
                         var injectScriptsWeb = Force ? injectScriptsWebOld : (injectScriptsWebOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
 
                         var injetStylesheetsWebOld = _config.Injection.Where(i =>
-                            i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection == Enum.InjectionTargetType.Web)
+                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && !i.SiteCollection)
                         ).SelectMany(f => f.Stylesheets).DistinctBy(f => f.Name).ToList();
                         var injectStylesheetsWeb = Force ? injetStylesheetsWebOld : (injetStylesheetsWebOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
 

@@ -9,6 +9,8 @@ using System.IO;
 using System.Linq;
 using System.Security;
 using System.Web;
+using ScriptInjectionConfig = SP.Fenvevan.Core.Models.PackageConfiguationInjectionScript;
+using StylesheetInjectionConfig = SP.Fenvevan.Core.Models.PackageConfiguationInjectionStylesheet;
 
 namespace SP.Fenvevan.Core
 {
@@ -19,7 +21,7 @@ namespace SP.Fenvevan.Core
     /// </remarks>
     public class SharePointManager : IDisposable
     {
-        private static readonly Logger logger = LogManager.GetCurrentClassLogger();
+        private static readonly Logger logger = NLog.LogManager.GetCurrentClassLogger();
 
         public static int _requestCount = 0;
         private static int _totalQueries = 0;
@@ -172,13 +174,14 @@ namespace SP.Fenvevan.Core
                 CamlQuery query = new CamlQuery();
 
                 // Builds the path from the library's entity type name, for example
-                // "/SiteAssets/pkg". The CAML BeginsWith below adds a trailing slash so that a
-                // sibling folder such as "pkg2" is not matched.
+                // "/SiteAssets/pkg". The CAML takes that folder itself (Eq) or, with a trailing slash,
+                // its subfolders (BeginsWith), so that a sibling folder such as "pkg2" is not matched.
                 string rootURL = string.Format("/{0}/{1}", SiteAssetsLibrary.EntityTypeName, FolderName);
                 query.ViewXml = @"<View Scope='RecursiveAll'>  
                         <Query> 
                             <Where>
-                                <BeginsWith><FieldRef Name='FileDirRef' /><Value Type='Text'>" + SecurityElement.Escape(rootURL) + @"/</Value></BeginsWith>
+                                <Or><Eq><FieldRef Name='FileDirRef' /><Value Type='Text'>" + SecurityElement.Escape(rootURL) + @"</Value></Eq>
+                                <BeginsWith><FieldRef Name='FileDirRef' /><Value Type='Text'>" + SecurityElement.Escape(rootURL) + @"/</Value></BeginsWith></Or>
                             </Where>
                         </Query> 
                          <ViewFields>
@@ -257,6 +260,20 @@ namespace SP.Fenvevan.Core
 
         public void CleanupFolder(string FolderName)
         {
+        }
+
+        /// <summary>
+        /// Deletes a file, given by its server-relative URL, from the site assets library. In
+        /// preview mode it is only reported.
+        /// </summary>
+        public void DeleteFile(string ServerRelativeUrl, bool Preview)
+        {
+            Console.WriteLine("sp-fenvevan> DEL file " + ServerRelativeUrl);
+            if (!Preview)
+            {
+                _context.Web.GetFileByServerRelativeUrl(ServerRelativeUrl).DeleteObject();
+                ExecuteQuery();
+            }
         }
 
         /// <summary>
@@ -592,7 +609,7 @@ namespace SP.Fenvevan.Core
         public List<PackageOperation> EnsureActivatedFeature(Guid FeatureID, bool onWeb, bool Preview)
         {
             List<PackageOperation> ops = new List<PackageOperation>();
-            ops.Add(new PackageOperation { Type = PackageOperation.Types.DeactivateFeature, FileName = FeatureID.ToString() });
+            ops.Add(new PackageOperation { Type = PackageOperation.Types.ActivateFeature, FileName = FeatureID.ToString() });
 
             logger.Info("ENSURE ENABLED Feature '" + FeatureID + "' on " + (onWeb ? "Web " + _context.Web.Url : "Site " + _context.Site.Url));
 
@@ -639,7 +656,7 @@ namespace SP.Fenvevan.Core
                 //Won't look for files with MIN in the name as not part of pkgsvida...
                 string MinifiedFilePath = Path.Combine(MinifiedDir, NonMinifiedFileName + ".min" + Path.GetExtension(file.FullPath));
 
-                if (File.Exists(MinifiedFilePath))
+                if (System.IO.File.Exists(MinifiedFilePath))
                 {
                     fullUrl = GetMinifiedURL(fullUrl);
                     src = MinifiedFilePath;
@@ -751,7 +768,7 @@ namespace SP.Fenvevan.Core
                 //Won't look for files with MIN in the name as not part of pkgsvida...
                 string MinifiedFilePath = Path.Combine(MinifiedDir, NonMinifiedFileName + ".min" + Path.GetExtension(file.FullPath));
 
-                if (File.Exists(MinifiedFilePath))
+                if (System.IO.File.Exists(MinifiedFilePath))
                 {
                     fullUrl = GetMinifiedURL(fullUrl);
                 }

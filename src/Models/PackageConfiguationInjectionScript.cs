@@ -42,6 +42,12 @@ namespace SP.Fenvevan.Core.Models
         [XmlAttribute("inline")]
         public Boolean Inline { get; set; }
         /// <summary>
+        /// How the script is injected: a link, its content inline, or an inline loader.
+        /// </summary>
+        [JsonProperty("type")]
+        [XmlAttribute("type")]
+        public Enum.ScriptInjectionType Type { get; set; }
+        /// <summary>
         /// Returns the type of injection element
         /// </summary>
         /// <returns></returns>

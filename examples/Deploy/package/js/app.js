@@ -1,0 +1,4 @@
+// Marks every page of the intranet with the package's banner.
+document.addEventListener('DOMContentLoaded', function () {
+    document.body.classList.add('intranet-branding');
+});
