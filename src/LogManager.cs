@@ -221,7 +221,6 @@ namespace SP.Fenvevan.Core
         /// <param name="Linebreak"></param>
         static void WriteText(String Text, Boolean Linebreak = true)
         {
-            if (Quiet) return;
             ConsoleColor fx = Console.ForegroundColor;
 
             List<String> Lines = new List<string>();

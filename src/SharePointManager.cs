@@ -372,10 +372,10 @@ namespace SP.Fenvevan.Core
             
             Console.WriteLine("sp-fenvevan> UPLOAD File '" + _context.Url + _uploadRootFolder.ServerRelativeUrl + "/" + FolderName + "/" + FileSystemName + "'");
 
-            var fileTargetFolder = EnsureFolder(_uploadRootFolder, fileFolder);
-
             if (!Preview)
             { 
+            var fileTargetFolder = EnsureFolder(_uploadRootFolder, fileFolder);
+
             var fileCreationInformation = new FileCreationInformation
             {
                 //The byte[] or Stream data of the file.
