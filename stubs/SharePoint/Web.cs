@@ -70,10 +70,11 @@ namespace Microsoft.SharePoint.Client
 
         internal string ServerRelativeUrl => Context.WebPath + "/" + LibraryName;
         internal string LibraryFolder => Context.PathOf(ServerRelativeUrl);
+        internal string FieldsFile => Path.Combine(LibraryFolder, ".items.json");
 
         public Folder RootFolder => new Folder(Context, ServerRelativeUrl);
         public string EntityTypeName => LibraryName;
-        public int ItemCount => Directory.Exists(LibraryFolder) ? Directory.EnumerateFileSystemEntries(LibraryFolder, "*", SearchOption.AllDirectories).Count(e => e != FieldsFileOf(Context, ServerRelativeUrl + "/")) : 0;
+        public int ItemCount => Directory.Exists(LibraryFolder) ? Directory.EnumerateFileSystemEntries(LibraryFolder, "*", SearchOption.AllDirectories).Count(e => e != FieldsFile) : 0;
 
         public ListItemCollection GetItems(CamlQuery query) => new ListItemCollection(this, query);
 
@@ -121,7 +122,7 @@ namespace Microsoft.SharePoint.Client
             XElement view = XElement.Parse(_query.ViewXml);
             XElement where = view.Element("Query")?.Element("Where")?.Elements().FirstOrDefault();
             var scope = (string)view.Attribute("Scope") == "RecursiveAll" ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
-            string fieldsFile = List.FieldsFileOf(Context, _list.ServerRelativeUrl + "/");
+            string fieldsFile = _list.FieldsFile;
             var fields = Store.Read<Dictionary<string, Dictionary<string, string>>>(fieldsFile);
             _items = new List<ListItem>();
             foreach (string entry in Directory.EnumerateFileSystemEntries(_list.LibraryFolder, "*", scope).Where(e => e != fieldsFile).OrderBy(e => e, StringComparer.Ordinal))
