@@ -307,9 +307,10 @@ namespace SP.Fenvevan.Core
                     }
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                logger.Error(ex, "Could not write the analysis file");
+                throw;
             }
         }
 
@@ -363,7 +364,7 @@ namespace SP.Fenvevan.Core
             if (!site.EndsWith("/")) site += "/";
 
             Regex r = new Regex("\\/{2,}");
-            site = r.Replace(site, "");
+            site = r.Replace(site, "/");
 
             return (site);
         }
@@ -448,18 +449,18 @@ namespace SP.Fenvevan.Core
                     // Site-typed entries act on the site collection (onWeb false), Web-typed
                     // entries on the web (onWeb true).
                     var enableDisableFeaturesSite = _config.Features.Where(i =>
-                        i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Site)
+                        i.Urls != null && i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Site)
                     )
                         .SelectMany(f => f.EnableFeatureIds).DistinctBy(f => f).ToList();
                     var enableDisableFeaturesWeb = _config.Features.Where(i =>
-                        i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Web)
+                        i.Urls != null && i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Web)
                     )
                         .SelectMany(f => f.EnableFeatureIds).DistinctBy(f => f).ToList();
                     var disableFeaturesSite = _config.Features.Where(i =>
-                        i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Site)
+                        i.Urls != null && i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Site)
                     ).SelectMany(f => f.DisableFeatureIds).DistinctBy(f => f).ToList();
                     var disableFeaturesWeb = _config.Features.Where(i =>
-                        i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Web)
+                        i.Urls != null && i.Urls.Any(s => NormalizeSiteURL(s) == webURL && i.Type == Enum.InjectionTargetType.Web)
                     )
                         .SelectMany(f => f.DisableFeatureIds).DistinctBy(f => f).ToList();
 
@@ -535,24 +536,24 @@ namespace SP.Fenvevan.Core
                         // entry for each name, so a duplicate name takes its settings from the
                         // earliest config block.
                         var injectScriptsOld = _config.Injection.Where(i => 
-                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection)
+                            i.Webs != null && i.Webs.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection)
                         ).SelectMany(f => f.Scripts).DistinctBy(f=>f.Name).ToList();
-                        var injectScripts = Force?injectScriptsOld:(injectScriptsOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
+                        var injectScripts = Force?injectScriptsOld:(injectScriptsOld.Where(s => newFiles.Any(newFile => newFile.Name == s.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == s.Name))).ToList();
 
                         var injetStylesheetsOld = _config.Injection.Where(i => 
-                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection)
+                            i.Webs != null && i.Webs.Any(s => NormalizeSiteURL(s) == webURL && i.SiteCollection)
                         ).SelectMany(f => f.Stylesheets).DistinctBy(f => f.Name).ToList();
-                        var injectStylesheets = Force ? injetStylesheetsOld : (injetStylesheetsOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
+                        var injectStylesheets = Force ? injetStylesheetsOld : (injetStylesheetsOld.Where(s => newFiles.Any(newFile => newFile.Name == s.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == s.Name))).ToList();
 
                         var injectScriptsWebOld = _config.Injection.Where(i =>
-                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && !i.SiteCollection)
+                            i.Webs != null && i.Webs.Any(s => NormalizeSiteURL(s) == webURL && !i.SiteCollection)
                         ).SelectMany(f => f.Scripts).DistinctBy(f => f.Name).ToList();
-                        var injectScriptsWeb = Force ? injectScriptsWebOld : (injectScriptsWebOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
+                        var injectScriptsWeb = Force ? injectScriptsWebOld : (injectScriptsWebOld.Where(s => newFiles.Any(newFile => newFile.Name == s.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == s.Name))).ToList();
 
                         var injetStylesheetsWebOld = _config.Injection.Where(i =>
-                            i.Webs.Any(s => NormalizeSiteURL(s) == webURL && !i.SiteCollection)
+                            i.Webs != null && i.Webs.Any(s => NormalizeSiteURL(s) == webURL && !i.SiteCollection)
                         ).SelectMany(f => f.Stylesheets).DistinctBy(f => f.Name).ToList();
-                        var injectStylesheetsWeb = Force ? injetStylesheetsWebOld : (injetStylesheetsWebOld.Where(s => newFiles.Any(newFile => newFile.Name == newFile.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == updatedFile.Name))).ToList();
+                        var injectStylesheetsWeb = Force ? injetStylesheetsWebOld : (injetStylesheetsWebOld.Where(s => newFiles.Any(newFile => newFile.Name == s.Name) || updatedFiles.Any(updatedFile => updatedFile.Name == s.Name))).ToList();
 
                         var filesToRemove = new List<StylesheetInjectionConfig>();
                         foreach (var f in injectScripts) logger.Trace(" - Script to inject on web: " + f.Name);
@@ -626,7 +627,7 @@ namespace SP.Fenvevan.Core
         }
         public void Dispose()
         {
-
+            _spManager?.Dispose();
         }
 
         #region Hashing Comparison

@@ -376,10 +376,11 @@ namespace SP.Fenvevan.Core
             { 
             var fileTargetFolder = EnsureFolder(_uploadRootFolder, fileFolder);
 
+            using var contentStream = new FileStream(packageFile.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read);
             var fileCreationInformation = new FileCreationInformation
             {
                 //The byte[] or Stream data of the file.
-                ContentStream = new FileStream(packageFile.FullPath, FileMode.Open, FileAccess.Read, FileShare.Read),
+                ContentStream = contentStream,
                 Overwrite = true,
                 Url = _context.Url + _uploadRootFolder.ServerRelativeUrl + "/" + FolderName + "/" + FileSystemName
             };
@@ -521,8 +522,9 @@ namespace SP.Fenvevan.Core
             string srcNotMin = GetUnminifiedURL(src_clean);
 
             // Custom actions were loaded by LoadWeb and again just above, so this collection is
-            // read without another query.
-            UserCustomActionCollection actions = (onWeb ? _context.Web.UserCustomActions : _context.Site.UserCustomActions);
+            // read without another query. It is copied to a list, so deleting an action does not
+            // shift the items being iterated.
+            var actions = (onWeb ? _context.Web.UserCustomActions : _context.Site.UserCustomActions).ToList();
 
             for (int i = 0; i < actions.Count; i++)
             {
@@ -811,9 +813,8 @@ namespace SP.Fenvevan.Core
 
         /// <summary>
         /// Removes custom actions whose Name starts with mustStartWith. A null list removes all of
-        /// them. Otherwise, each entry in the list that the name does not start with (in either
-        /// minified or plain form) leads to a delete. Errors from those deletes are logged and
-        /// ignored.
+        /// them. Otherwise an action is deleted when its name starts with no entry of the list (in
+        /// either minified or plain form). Errors from those deletes are logged and ignored.
         /// </summary>
         public List<PackageOperation> RemoveScriptInjectionsNotStartingWith(string mustStartWith, List<string> notStartingWithList, bool onWeb, bool Preview)
         {
@@ -868,7 +869,10 @@ namespace SP.Fenvevan.Core
                                     logger.Trace("HAS PENDING REQUEST");
                                 }
 
-                                if (!actionName.StartsWith(srcNotMin) && !actionName.StartsWith(srcMin))
+                                // An action is deleted once, after no entry of the list has matched it.
+                                if (actionName.StartsWith(srcNotMin) || actionName.StartsWith(srcMin))
+                                    break;
+                                if (j == notStartingWithList.Count - 1)
                                 {
                                     ops.Add(new PackageOperation { Type = PackageOperation.Types.Uninject, FileName = actions[i].Name, SiteName = Site.Url });
                                     logger.Info("DEL CustomAction '" + actions[i].Name + "' from " + (onWeb ? "Web " + _context.Web.Url : "Site " + _context.Site.Url));
@@ -942,12 +946,10 @@ namespace SP.Fenvevan.Core
 
             // The context is built with network credentials, and every request is given a 300 s
             // timeout and trace logging.
-            using (ClientContext clientContext = authManager.GetNetworkCredentialAuthenticatedContext(_url, _username, _password, _domain))
-            {
-                clientContext.RequestTimeout = 300000;
-                clientContext.ExecutingWebRequest += ClientContext_ExecutingWebRequest;
-                return clientContext;
-            }
+            ClientContext clientContext = authManager.GetNetworkCredentialAuthenticatedContext(_url, _username, _password, _domain);
+            clientContext.RequestTimeout = 300000;
+            clientContext.ExecutingWebRequest += ClientContext_ExecutingWebRequest;
+            return clientContext;
         }
 
         /// <summary>

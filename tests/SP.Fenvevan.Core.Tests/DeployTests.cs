@@ -66,7 +66,7 @@ namespace SP.Fenvevan.Core.Tests
         {
             using var site = new TestSite();
             var manager = new PackageManager(site.Config(Injection));
-            TestSite.Deploy(site.Config(Injection));
+            TestSite.Deploy(site.Config(Injection.TrimEnd(']') + ", { \"webs\": null } ]"));
             var hash = manager.GetFiles().ToDictionary(f => f.Name, f => f.FileHash);
             var siteActions = site.Actions(TestSite.Url, true);
             Assert.Equal("~SiteCollection/SiteAssets/pkg/js/app.js?" + hash["js/app.js"], siteActions.Single(a => a.ScriptSrc != null).ScriptSrc);
@@ -92,11 +92,21 @@ namespace SP.Fenvevan.Core.Tests
         }
 
         [Fact]
-        public void InjectFiles_drops_an_unconfigured_script_when_injecting_again_and_injects_nothing_without_changes()
+        public void InjectFiles_injects_a_changed_file_alone_and_drops_an_unconfigured_or_doubled_script_when_injecting_again()
         {
             using var site = new TestSite();
             TestSite.Deploy(site.Config(Injection));
             Assert.DoesNotContain(TestSite.Deploy(site.Config(Injection)), o => o.Type == Types.Inject || o.Type == Types.Uninject);
+            site.Write("js/app.js", "console.log('changed');");
+            var changes = TestSite.Deploy(site.Config(Injection)).Where(o => o.Type == Types.Inject || o.Type == Types.Uninject).ToList();
+            Assert.Equal(new[] { Types.Uninject, Types.Inject }, changes.Select(o => o.Type));
+            Assert.Equal("js/app.js", changes[1].FileName);
+            Assert.Equal(2, site.Actions(TestSite.Url, true).Count);
+            var context = new Microsoft.SharePoint.Client.ClientContext(TestSite.Url);
+            var doubled = context.Site.UserCustomActions.Add();
+            doubled.Name = context.Site.UserCustomActions.First(a => a.ScriptSrc != null).Name;
+            doubled.Update();
+            context.ExecuteQuery();
             TestSite.Deploy(site.Config(", \"injection\": [ { \"site\": true, \"webs\": [ \"/\" ], \"scripts\": [ { \"name\": \"js/app.js\" } ] } ]"), force: true);
             Assert.Equal("http://intranet/SiteAssets/pkg/js/app.js?", Assert.Single(site.Actions(TestSite.Url, true)).Name.Split('?')[0] + "?");
         }
@@ -108,7 +118,7 @@ namespace SP.Fenvevan.Core.Tests
             Guid on = Guid.NewGuid(), off = Guid.NewGuid();
             new PackageManager(site.Config(", \"features\": [ { \"urls\": [ \"/news\" ], \"type\": \"Web\", \"enableFeatureIds\": [ \"" + off + "\" ] } ]")).DisableEnableFeatures(false);
             Assert.Equal(new[] { off }, site.Features("news"));
-            new PackageManager(site.Config(", \"features\": [ { \"urls\": [ \"/news\" ], \"type\": \"Web\", \"enableFeatureIds\": [ \"" + on + "\" ], \"disableFeatureIds\": [ \"" + off + "\" ] } ]")).DisableEnableFeatures(false);
+            new PackageManager(site.Config(", \"features\": [ { \"urls\": [ \"/news\" ], \"type\": \"Web\", \"enableFeatureIds\": [ \"" + on + "\" ], \"disableFeatureIds\": [ \"" + off + "\" ] }, { \"urls\": null } ]")).DisableEnableFeatures(false);
             Assert.Equal(new[] { on }, site.Features("news"));
             Assert.Empty(site.Features(""));
         }
@@ -153,12 +163,13 @@ namespace SP.Fenvevan.Core.Tests
         }
 
         [Fact]
-        public void CreateAnalysis_writes_every_web_url()
+        public void CreateAnalysis_writes_every_web_url_and_throws_when_it_cannot()
         {
             using var site = new TestSite();
             var file = Path.Combine(site.Package, "analysis.json");
             new PackageManager(site.Config()).CreateAnalysis(file);
             Assert.Equal(new[] { "http://intranet", "http://intranet/news" }, Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(file))["allSiteUrls"].ToObject<string[]>());
+            Assert.Throws<DirectoryNotFoundException>(() => new PackageManager(site.Config()).CreateAnalysis(Path.Combine(site.Package, "missing", "analysis.json")));
         }
 
         [Fact]
