@@ -65,7 +65,7 @@ namespace Microsoft.SharePoint.Client
             _parent = parent;
         }
 
-        /// <summary>Writes the file into the folder under the last segment of its Url.</summary>
+        /// <summary>Writes the file into the folder under the last segment of its Url; the caller keeps and disposes the stream.</summary>
         public File Add(FileCreationInformation info)
         {
             var file = new File(_parent.Context, _parent.ServerRelativeUrl + "/" + info.Url.Substring(info.Url.LastIndexOf('/') + 1));
@@ -73,9 +73,8 @@ namespace Microsoft.SharePoint.Client
             {
                 if (System.IO.File.Exists(file.LocalPath) && !info.Overwrite)
                     throw new ServerException("A file with the name " + file.ServerRelativeUrl + " already exists.", "Microsoft.SharePoint.SPException");
-                using (var content = info.ContentStream)
                 using (var target = System.IO.File.Create(file.LocalPath))
-                    content.CopyTo(target);
+                    info.ContentStream.CopyTo(target);
             });
             return file;
         }
