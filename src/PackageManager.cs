@@ -248,7 +248,6 @@ namespace SP.Fenvevan.Core
                 {
                     distinctWebUrls = new List<string>();
                     var allsitesfrom = _spManager.GetAllWebURLs();
-                    List<string> allsites = new List<string>();
                     foreach (var site in allsitesfrom)
                     {
                         string webURL = site.Substring(_config.TargetSite.Url.Length);

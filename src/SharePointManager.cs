@@ -81,8 +81,6 @@ namespace SP.Fenvevan.Core
 
             List<string> allWebs = new List<string>();
 
-            var webs = web.Webs;
-
             allWebs.AddRange(_context.Site.GetAllWebUrls());
             ExecuteQuery();
 
@@ -160,8 +158,6 @@ namespace SP.Fenvevan.Core
             logger.Info("Downloading file list...");
 
             logger.Trace("Downloading file list from " + FolderName);
-
-            ListCollection lists = _context.Web.Lists;
 
             List SiteAssetsLibrary = _context.Web.Lists.EnsureSiteAssetsLibrary();
             _context.Load(SiteAssetsLibrary);
@@ -285,9 +281,6 @@ namespace SP.Fenvevan.Core
         {
             List<PackageOperation> ops = new List<PackageOperation>();
 
-            string WebTitle = _context.Web.Title;
-            ListCollection lists = _context.Web.Lists;
-
             // The root folder is loaded once and then cached in _uploadRootFolder for later calls.
             if (_uploadRootFolder == null)
             {
@@ -308,9 +301,6 @@ namespace SP.Fenvevan.Core
                 ExecuteQuery();
             }
             catch (Exception ex) {
-
-                //detect the underlying exception type
-                Type tt = ex.GetType();
 
                 // Any non-server exception is rethrown. A ServerException of another type leaves
                 // Exists true.
@@ -353,9 +343,6 @@ namespace SP.Fenvevan.Core
             // Backslashes are converted so that the package's local path maps to URL segments, for
             // example "js\\a.js" becomes "js/a.js".
             string FileSystemName = packageFile.Name.Replace("\\", "/");
-
-            string WebTitle = _context.Web.Title;
-            ListCollection lists = _context.Web.Lists;
 
             if (_uploadRootFolder == null)
             {
@@ -507,8 +494,6 @@ namespace SP.Fenvevan.Core
         /// <param name="src">The source.</param>
         public List<PackageOperation> RemoveScriptInjection(string src, bool onWeb, bool Preview)
         {
-            string ext = Path.GetExtension(src);
-
             List<PackageOperation> ops = new List<PackageOperation>();
 
             var Site = _context.Site;
@@ -724,8 +709,7 @@ namespace SP.Fenvevan.Core
                     else
                     {
                         // Pass the fully qualified source file URL
-                        string t = fullUrl.Replace(_context.Site.Url.TrimEnd('/'), "~SiteCollection");
-                        action.ScriptSrc = t;
+                        action.ScriptSrc = fullUrl.Replace(_context.Site.Url.TrimEnd('/'), "~SiteCollection");
                     }
                     
                     action.Update();

@@ -16,14 +16,12 @@ namespace Microsoft.SharePoint.Client
             Context = context;
             UserCustomActions = new UserCustomActionCollection(context, Path.Combine(context.WebFolder, ".web.json"));
             Lists = new ListCollection { Context = context };
-            Webs = new WebCollection { Context = context };
         }
 
         public string Url => Context.SiteUrl + Context.WebPath;
         public string Title => Path.GetFileName(Context.WebFolder);
         public UserCustomActionCollection UserCustomActions { get; }
         public ListCollection Lists { get; }
-        public WebCollection Webs { get; }
 
         public Folder GetFolderByServerRelativeUrl(string serverRelativeUrl) => new Folder(Context, serverRelativeUrl);
 
@@ -44,11 +42,6 @@ namespace Microsoft.SharePoint.Client
         public UserCustomActionCollection UserCustomActions { get; }
 
         internal override void Refresh() => UserCustomActions.Refresh();
-    }
-
-    /// <summary>The sub webs of a web; the site's webs are listed by GetAllWebUrls.</summary>
-    public class WebCollection : ClientObject
-    {
     }
 
     public class ListCollection : ClientObject
